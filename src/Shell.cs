@@ -2,7 +2,6 @@ using Akka.Actor;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.AkkaUtilities;
 using NationalInstruments.Skyline.AkkaUtilities.ConsoleShell;
-using NationalInstruments.Skyline.AkkaUtilities.Interfaces;
 using System.Threading;
 
 namespace NationalInstruments.Skyline.ServiceManagerShell
@@ -16,6 +15,18 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
         public static readonly string ModuleName = "Shell";
         private readonly ManualResetEvent _stopEvent;
         private bool _alreadyShutdown;
+
+        /// <summary>
+        /// Creates and watches the console shell; <paramref name="stopEvent"/> is set once it stops.
+        /// </summary>
+        public Shell(ManualResetEvent stopEvent) : base(ModuleName)
+        {
+            _stopEvent = stopEvent;
+            _consoleShell = Context.ActorOf(Props.Create(() => new ConsoleShellActor(typeof(Shell).Assembly)), "ConsoleShell");
+            Context.Watch(_consoleShell);
+            Receive<string>(m => Handle(m));
+            Receive<Terminated>(m => Handle(m));
+        }
 
         private void Handle(string message)
         {
