@@ -224,8 +224,8 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
         }
 
         /// <summary>
-        /// Returns running services matching the pending PID, or else the pending guid; an empty
-        /// list when no snapshot has been received yet.
+        /// Returns running services on the pending node (every node when it is null) matching the
+        /// pending PID, or else the pending guid; an empty list when no snapshot has been received yet.
         /// </summary>
         private List<ServiceInstanceBase> FindServicesToStop()
         {
@@ -233,16 +233,17 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
             {
                 return new List<ServiceInstanceBase>();
             }
+            var services = _lastSnapshot.Services.Where(entry => _processToStop.NodeName == null || entry.NodeName == _processToStop.NodeName);
             // ReSharper disable once ConditionIsAlwaysTrueOrFalse - ReSharper can't tell that _processToStop.ProcessId is mutable
             if (_processToStop.ProcessId != 0)
             {
                 return
-                    _lastSnapshot.Services.Where(
+                    services.Where(
                             entry => entry.ProcessId == _processToStop.ProcessId && entry.ServiceState == ServiceState.Running)
                                 .ToList();
             }
 
-            return _lastSnapshot.Services.Where(
+            return services.Where(
                 entry => entry.ServiceGuid == _processToStop.ServiceGuid && entry.ServiceState == ServiceState.Running).ToList();
         }
 
