@@ -16,7 +16,7 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
 
         public static void Main()
         {
-            using var system = ActorSystem.Create("ServiceManagerShell", AkkaConfig);
+            var system = ActorSystem.Create("ServiceManagerShell", AkkaConfig);
             var stopEvent = new ManualResetEvent(false);
             var shell = system.ActorOf(Props.Create(() => new Shell(stopEvent)), Shell.ModuleName);
             while (!stopEvent.WaitOne(0))
