@@ -45,6 +45,7 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
             Receive<PrintUsage>(m => HandlePrintUsage());
             ReceiveSkylineInstanceMessage<SvcMgrGetServiceInfoSnapshotResponse>("SvcMgrGetServiceInfoSnapshotResponse", m => Handle(m.ToSvcMgrGetServiceInfoSnapshotResponse()));
             ReceiveSkylineInstanceMessage<SvcMgrGetActorTreeResponse>("SvcMgrGetActorTreeResponse", m => Handle(m.ToSvcMgrGetActorTreeResponse()));
+            ReceiveBasicReturnMessage(m => ServiceManagerNotRunningHandler(m));
         }
 
         /// <summary>
@@ -264,8 +265,8 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
             Console.WriteLine("  {0,-7} Stopped", response.Services.Count(s => s.ServiceState == ServiceState.Stopped));
             Console.WriteLine();
 
-            // CommandComplete is sent only after a matching reply is handled. If no reply arrives,
-            // the command is never completed.
+            // CommandComplete is sent only after a matching reply is handled, or after the bus
+            // hands the request back because no service manager took it.
             _sender.Tell(new CommandComplete());
         }
 
@@ -285,6 +286,20 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
                 Console.WriteLine(actorInfo);
             }
 
+            _sender.Tell(new CommandComplete());
+        }
+
+        /// <summary>
+        /// Ends a pending request when no service manager can answer, so the console is not left
+        /// waiting for a reply.
+        /// </summary>
+        private void ServiceManagerNotRunningHandler(GenericMessage message)
+        {
+            if (_snapshotCorrelationId == null && _actorTreeCorrelationId == null)
+                return;
+
+            _snapshotCorrelationId = null;
+            _actorTreeCorrelationId = null;
             _sender.Tell(new CommandComplete());
         }
 
@@ -582,11 +597,12 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
             if (!_options.AllServices)
             {
                 // This is an inner join on Name, so a service entered twice produces its matching
-                // instances twice. A token of the form "name.group" is compared whole against Name
-                // and matches only if Name itself holds the dot.
+                // instances twice. A token of the form "name.group" joins on its name and keeps
+                // only the instances of that group.
                 var filteredList = services
-                    .Join(_options.ServiceNames, firstItem => firstItem.Name, secondItem => secondItem,
+                    .Join(_options.ServiceNames, firstItem => firstItem.Name, secondItem => secondItem.Split('.')[0],
                         (firstItem, secondItem) => new {firstItem, secondItem})
+                    .Where(t => !t.secondItem.Contains('.') || t.secondItem == t.firstItem.Name + "." + t.firstItem.ServiceGroupName)
                     .Select(t => t.firstItem).ToList();
                 l.AddRange(filteredList);
             }

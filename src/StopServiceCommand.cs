@@ -366,6 +366,11 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
         /// </summary>
         private void ServiceManagerNotRunningHandler(GenericMessage message)
         {
+            // Only a pending snapshot request is ended; a return with none pending is ignored.
+            if (_snapshotCorrelationId == null)
+                return;
+
+            _snapshotCorrelationId = null;
             _processToStop = null;
             _sender.Tell(new CommandComplete());
             _sender = null;

@@ -56,6 +56,7 @@ public sealed class ServiceManagerTests : IDisposable
         Assert.Contains("Web.grpA", node2);
         Assert.DoesNotContain("Smtp ", node2);
         Assert.DoesNotContain("Web.grpA", _session.Type("ps Smtp"));
+        Assert.Contains(" 1001    node2      Web.grpA", _session.Type("ps Web.grpA"));
 
         var byPid = _session.Type("ps -o pid,node");
         Assert.True(byPid.IndexOf(" 1001    node2") < byPid.IndexOf(" 1002    node1"));

@@ -62,10 +62,12 @@ public class ShellTests
     }
 
     [Fact]
-    public void KillCompletesWhenNoServiceManagerAnswers()
+    public void KillAndPsCompleteWhenNoServiceManagerAnswers()
     {
         using var session = new ShellSession();
 
         Assert.Equal(string.Empty, session.Type("kill Smtp"));
+        Assert.Contains("Show All Services On All Nodes", session.Type("ps"));
+        Assert.Contains("Show Actor Tree", session.Type("ps -t"));
     }
 }
