@@ -581,7 +581,7 @@ namespace NationalInstruments.Skyline.ServiceManagerShell
 
                 // OrderBy is never empty here, because Handle adds the default before calling
                 // this.
-                sb.AppendFormat(" Ordered by [ {0} ]", options.OrderBy.Select(s => s.ToString()).ToList().Join(", then by "));
+                sb.AppendFormat(" Ordered by [ {0} ]", options.OrderBy.Join(", then by "));
             }
 
             Console.WriteLine(sb.ToString());
