@@ -5,7 +5,7 @@ using ServiceManagerStandIn;
 namespace ServiceManagerShell.Tests;
 
 /// <summary>
-/// The jobs end to end, with the service manager stand-in as the host in this process.
+/// The commands end to end, with the service manager stand-in as the host in this process.
 /// Each test starts Smtp twice on node1 (PIDs 1001, 1002) and Web.grpA on node2 (PID 1001).
 /// </summary>
 public sealed class ServiceManagerTests : IDisposable
